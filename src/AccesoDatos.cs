@@ -5,6 +5,7 @@ using System.Data.Odbc;
 using System.Dynamic;
 using System.Globalization;
 using System.Reflection;
+using System.Text;
 
 
 namespace A3Bridge
@@ -20,6 +21,17 @@ namespace A3Bridge
         public static string Traduce(this string texto)
         {
             return texto;
+        }
+
+        /// <summary>
+        /// The text as UTF-8, accents intact, for the error messages sent back as JSON.
+        /// </summary>
+        public static string ToUtf8(this string texto)
+        {
+            if (texto == null)
+                return null;
+
+            return Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(texto));
         }
 
 

@@ -22,13 +22,13 @@ namespace A3Bridge
         /// Encrypting needs only the public half of the key.
         /// </summary>
         private const String PUBLIC_KEY =
- "<RSAKeyValue><Modulus>21wEnTU+mcD2w0Lfo1Gv4rtcSWsQJQTNa6gio05AOkV/Er9w3Y13Ddo5wGtjJ19402S71HUeN0vbKILLJdRSES5MHSdJPSVrOqdrll/vLXxDxWs/U0UT1c8u6k/Ogx9hTtZxYwoeYqdhDblof3E75d9n2F0Zvf6iTb4cI7j6fMs=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+ "<RSAKeyValue><Modulus>kQ+KSY81dhTn3JIWV89nXmhDXijEW9C0Z65zFbpevGR9BRhgbgL3hhBCqYS+TX7PyZ4ERPZqF7Ht1eX0av5/R+RBVCddhAGeOUc5zzEVCk4WEYJjduchRzAs1ziijgIJRVGh6ZJXLCLqNck7rhlZket8SUr8gcWb7PIgPba3YGE=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         /// <summary>
         /// Must belong to the same key pair as PUBLIC_KEY, or values written by Encryption cannot
         /// be decrypted.
         /// </summary>
         private const String PRIVATE_KEY =
- "<RSAKeyValue>PRIVATE_KEY_PLACEHOLDER</RSAKeyValue>";
+ "<RSAKeyValue><Modulus>kQ+KSY81dhTn3JIWV89nXmhDXijEW9C0Z65zFbpevGR9BRhgbgL3hhBCqYS+TX7PyZ4ERPZqF7Ht1eX0av5/R+RBVCddhAGeOUc5zzEVCk4WEYJjduchRzAs1ziijgIJRVGh6ZJXLCLqNck7rhlZket8SUr8gcWb7PIgPba3YGE=</Modulus><Exponent>AQAB</Exponent><P>z1q3LnSsI3PxBuYS1lltbKf4iISf8w0o8zIUob2vP2QcTwhesMl9uOoHvvQvHRByLymRXZjVw+IHManX9YJW0Q==</P><Q>sxeX6/IlakjrVduzYBph6AkM1lZWOk2lbUDcjeuteQtqC71xBH/MZSRNESvQm94OU1wS7ZOTqzf62gdE7hX0kQ==</Q><DP>twrwm+zYrG9D/QAK7veAliNtTS4ueINMe+rgtarZ0g7Qwp+z30HvXtYRQmsSUAjdk26RaVtqkQGtshSplIubkQ==</DP><DQ>np0HvT1hq8dXPlxtenEDQ1k4mGAw0ERSffeTHtKbefgE/M7UWLLDGNTUuJ+Ai3tYXrXOQcGRaHQU5KLJhr/FMQ==</DQ><InverseQ>yFV9YwlDhXHm/V0PvKzznQf5bx6wk5plFCCFZLyfMzcE9QiZV0/pHE0k7BTgMOit1xgmiDLyWq/ZTamcOwlyXg==</InverseQ><D>MzCPtUujKwtPkwe+eLhJGwiiFV0/hcMNlrT6CcXd3o97isvCY7AKVzXvwFCGs2Q3wUdQ7GEkqT3x1xSx/vvWQCkN3BNqDylTcu2O9GQ1d1FA9lqntf1Y65MqX+H0xg7aAYitvTbDymm6ihZ+TTfbMKaguzNG5P/KEvHEb4nxIwE=</D></RSAKeyValue>";
 
         /// <summary>
         /// The padding flag must match the one later passed to Decryption. False selects PKCS#1

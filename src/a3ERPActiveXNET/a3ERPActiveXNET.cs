@@ -68,7 +68,7 @@ namespace a3ERPActiveXNET
         [return: MarshalAs(UnmanagedType.BStr)]
         string NuevoCodigoNum();
         [DispId(6)]
-        EstadoMaestro Estado { [MethodImpl(MethodImplOptions.InternalCall), DispId(6)] get; }
+        EstadoEntidad Estado { [MethodImpl(MethodImplOptions.InternalCall), DispId(6)] get; }
         /// <summary>
         /// The string indexer is exposed through COM under the name AsString.
         /// </summary>
@@ -112,5 +112,17 @@ namespace a3ERPActiveXNET
         estM_ACTIVO,
         estM_NUEVO,
         estM_EDICION
+    }
+
+    /// <summary>
+    /// State of a master opened with IMaestro.Iniciar; same ordering rule as EstadoEnlace.
+    /// </summary>
+    [Guid("5E0C6B1A-3D47-4C2E-9B8F-2A61D4E7C305"), TypeIdentifier("c29630b5-f172-4ed9-8d55-f0579e0f571e", "a3ERPActiveXNET.EstadoEntidad")]
+    public enum EstadoEntidad
+    {
+        estSINESTADO,
+        estACTIVO,
+        estNUEVO,
+        estEDICION
     }
 }

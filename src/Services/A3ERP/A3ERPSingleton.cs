@@ -653,6 +653,7 @@ namespace A3Bridge.Services.A3ERP
                 }
                 else
                 {
+                    entidad.Buscar(unidad_medida_);
                     entidad.Edita();
                     bool asignaUMSuccessul = AsignaDatosUM(campo_codigo, entidad, data);
                     entidad.Guarda(true);
@@ -2034,7 +2035,7 @@ namespace A3Bridge.Services.A3ERP
 
         public ElementosResultado getDescuentoCli(string codigo)
         {
-            return this.obtenerRegistros("DESCUENT", "ID", 0, 10, "DESCUENT = '" + EscapeSql(codigo) + "'");
+            return this.obtenerRegistros("DESCUENT", "ID", 0, 10, "ID = '" + EscapeSql(codigo) + "'");
         }
 
         public Resultado EliminaDescuentoCli(string id)
@@ -2290,7 +2291,7 @@ namespace A3Bridge.Services.A3ERP
                         query = query + " where  " + where;
                     }
                     query = query + ")  select " + fields + " from elementos_paginados "
-                        + " WHERE row_number BETWEEN (" + offset + " * " + limit + ") and ( "+(offset+1)+" * "+limit+" + 1)"                        
+                        + " WHERE row_number BETWEEN (" + offset + " * " + limit + " + 1) and ( "+(offset+1)+" * "+limit+" + 1)"                        
                         + " ORDER BY row_number";
                 }
 
@@ -2516,7 +2517,6 @@ namespace A3Bridge.Services.A3ERP
             enlace = null;
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            GC.WaitForFullGCComplete();
             GC.Collect();
         }
 
@@ -2763,6 +2763,229 @@ namespace A3Bridge.Services.A3ERP
                     factura.AnadirLinea();
                     factura.Anade();
                 }
+            }
+        }
+
+        /// <summary>
+        /// A list of the data, such as the lines of a document, each as a Hashtable.
+        /// </summary>
+        private List<Hashtable> getLista(Hashtable data, String clave)
+        {
+            return JsonConvert.DeserializeObject<List<Hashtable>>(getValue<Object>(data, clave, null, true).ToString());
+        }
+
+        public Resultado creaFactura(ICSRequest request)
+        {
+            bool in_edit = false;
+            decimal id_factura = 0;
+            bool esDeCompra = false;
+            a3ERPActiveXNET.Factura factura = (new a3ERPActiveXNET.Factura());
+            try
+            {
+                Hashtable data = request.getData();
+                if (!data.ContainsKey("EsDeCompra"))
+                {
+                    throw new Exception("No se ha recibido el parámetro EsDeCompra");
+                }
+                esDeCompra = AccesoDatos.ToBoolean(data["EsDeCompra"], false);
+                List<Hashtable> lineas = getLista(data, "lineas");
+                List<Hashtable> cobros = getLista(data, "cobros");
+                decimal tolerancia_descuadre = AccesoDatos.ToNumber(getValue<String>(data, "tolerancia_descuadre", "", true));
+                string id_articulo_descuadre_venta = getValue<String>(data, "id_articulo_descuadre_venta", "", true);
+                string iva_descuadre = getValue<String>(data, "iva_descuadre", "", true);
+
+                factura.Iniciar();
+                in_edit = true;
+                factura.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                factura.Nuevo(getValue<String>(data, "FECHA", "", true), getValue<String>(data, esDeCompra ? "CODPRO" : "CODCLI", "", true), esDeCompra);
+                string[] no_cabecera = { "EsDeCompra", "lineas", "cobros", "tolerancia_descuadre", "id_articulo_descuadre_venta", "iva_descuadre" };
+                foreach (string key in data.Keys)
+                {
+                    if (!no_cabecera.Contains(key))
+                    {
+                        factura.set_AsStringCab(key, getValue<String>(data, key, "", true));
+                    }
+                }
+
+                decimal total_lineas_factura = 0;
+                foreach (Hashtable linea in lineas)
+                {
+                    factura.NuevaLinea();
+                    foreach (string key in linea.Keys)
+                    {
+                        factura.set_AsStringLin(key, getValue<String>(linea, key, "", true));
+                    }
+                    factura.AnadirLinea();
+                    total_lineas_factura += getValue<String>(linea, "UNIDADES", "", true).ToNumber() * getValue<String>(linea, "PrcMonedaMasIVA", "", true).ToNumber();
+                }
+                id_factura = factura.Anade();
+                addDescuadreFactura(total_lineas_factura, tolerancia_descuadre, id_articulo_descuadre_venta, iva_descuadre, factura, id_factura, cobros, esDeCompra);
+                factura.Acabar();
+                in_edit = false;
+
+                return new Resultado
+                {
+                    returnValue = id_factura.ToString(),
+                    ok = true
+                };
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message;
+                if (in_edit)
+                {
+                    try
+                    {
+                        factura.Cancela();
+                        // A refused invoice is not left saved
+                        if (id_factura != 0)
+                        {
+                            factura.Borra(id_factura, esDeCompra);
+                        }
+                        factura.Acabar();
+                    }
+                    catch (Exception cancelEx)
+                    {
+                        message += "<br>Error al cancelar la factura: " + cancelEx.Message;
+                    }
+                }
+
+                return new Resultado()
+                {
+                    error_message = message.ToUtf8(),
+                    stack_trace = ex.StackTrace.ToUtf8(),
+                    ok = false
+                };
+            }
+        }
+
+        public Resultado creaAlbaran(ICSRequest request)
+        {
+            bool in_edit = false;
+            a3ERPActiveXNET.Albaran albaran = (new a3ERPActiveXNET.Albaran());
+            try
+            {
+                Hashtable data = request.getData();
+                if (!data.ContainsKey("EsDeCompra"))
+                {
+                    throw new Exception("No se ha recibido el parámetro EsDeCompra");
+                }
+                bool esDeCompra = AccesoDatos.ToBoolean(data["EsDeCompra"], false);
+                List<Hashtable> lineas = getLista(data, "lineas");
+
+                albaran.Iniciar();
+                in_edit = true;
+                albaran.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                albaran.Nuevo(getValue<String>(data, "FECHA", "", true), getValue<String>(data, esDeCompra ? "CODPRO" : "CODCLI", "", true), esDeCompra);
+                foreach (string key in data.Keys)
+                {
+                    if (key != "EsDeCompra" && key != "lineas")
+                    {
+                        albaran.set_AsStringCab(key, getValue<String>(data, key, "", true));
+                    }
+                }
+                foreach (Hashtable linea in lineas)
+                {
+                    albaran.NuevaLinea();
+                    foreach (string key in linea.Keys)
+                    {
+                        albaran.set_AsStringLin(key, getValue<String>(linea, key, "", true));
+                    }
+                    albaran.AnadirLinea();
+                }
+                decimal id_albaran = albaran.Anade();
+                albaran.Acabar();
+                in_edit = false;
+
+                return new Resultado
+                {
+                    returnValue = id_albaran.ToString(),
+                    ok = true
+                };
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message;
+                if (in_edit)
+                {
+                    try
+                    {
+                        albaran.Cancela();
+                        albaran.Acabar();
+                    }
+                    catch (Exception cancelEx)
+                    {
+                        message += "<br>Error al cancelar el albarán: " + cancelEx.Message;
+                    }
+                }
+
+                return new Resultado()
+                {
+                    error_message = message.ToUtf8(),
+                    stack_trace = ex.StackTrace.ToUtf8(),
+                    ok = false
+                };
+            }
+        }
+
+        public Resultado creaAsiento(ICSRequest request)
+        {
+            bool in_edit = false;
+            a3ERPActiveXNET.Asiento asiento = (new a3ERPActiveXNET.Asiento());
+            try
+            {
+                Hashtable data = request.getData();
+                List<Hashtable> apuntes = getLista(data, "apuntes");
+                foreach (Hashtable apunte in apuntes)
+                {
+                    creaCuentaSiNoExiste(getValue<String>(apunte, "CUENTA", "", true));
+                }
+
+                asiento.Iniciar();
+                in_edit = true;
+                asiento.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                asiento.Nuevo(getValue<String>(data, "FECHA", "", true));
+                foreach (Hashtable apunte in apuntes)
+                {
+                    asiento.NuevaLinea();
+                    foreach (string key in apunte.Keys)
+                    {
+                        asiento.set_AsStringLin(key, getValue<String>(apunte, key, "", true));
+                    }
+                    asiento.AnadirLinea();
+                }
+                decimal id_asiento = asiento.Anade();
+                asiento.Acabar();
+                in_edit = false;
+
+                return new Resultado
+                {
+                    returnValue = id_asiento.ToString(),
+                    ok = true
+                };
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message;
+                if (in_edit)
+                {
+                    try
+                    {
+                        asiento.Cancela();
+                        asiento.Acabar();
+                    }
+                    catch (Exception cancelEx)
+                    {
+                        message += "<br>Error al cancelar el asiento: " + cancelEx.Message;
+                    }
+                }
+
+                return new Resultado()
+                {
+                    error_message = message.ToUtf8(),
+                    stack_trace = ex.StackTrace.ToUtf8(),
+                    ok = false
+                };
             }
         }
 

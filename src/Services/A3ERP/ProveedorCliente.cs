@@ -1,5 +1,3 @@
-using A3Bridge.Services.A3;
-using A3Bridge.Services.Database;
 using Newtonsoft.Json;
 
 namespace A3Bridge.Services.A3ERP
