@@ -19,15 +19,6 @@ namespace A3ERPSqlServer
         private static readonly Regex Dbo = new Regex(@"(?<![\w$"".])""?dbo""?\s*\.\s*(?=[\w""])", Options);
         private static readonly Regex NationalPrefix = new Regex(@"(?<![\w$@#])N$", Options);
 
-        private static readonly string[,] Words =
-        {
-            { @"\bISNULL\s*\(", "IFNULL(" },
-            { @"\bLEN\s*\(", "LENGTH(" },
-            { @"\bGETDATE\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')" },
-            { @"\bSCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b", "last_insert_rowid()" },
-            { @"\bWITH\s*\(\s*NOLOCK\s*\)", "" }
-        };
-
         public static string Translate(string sql, bool systemCatalog)
         {
             sql = ConvertDate.Replace(sql, "$1");
@@ -94,12 +85,7 @@ namespace A3ERPSqlServer
             code = Brackets.Replace(code, "\"$1\"");
             string schema = systemCatalog ? "main." : "\"" + SqliteHost.SystemName + "\".";
             code = SystemSchema.Replace(code, m => schema);
-            code = Dbo.Replace(code, "");
-            for (int i = 0; i < Words.GetLength(0); i++)
-            {
-                code = Regex.Replace(code, Words[i, 0], Words[i, 1], Options);
-            }
-            return code;
+            return Dbo.Replace(code, "");
         }
     }
 }
