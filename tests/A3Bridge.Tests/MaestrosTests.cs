@@ -61,6 +61,7 @@ namespace A3Bridge.Tests
             JObject cambio = Servicio.Envia(HttpMethod.Post, "/familia", campos + "\"Segunda\"");
             Assert.Equal((string)alta["returnValue"], (string)cambio["returnValue"]);
             Assert.Equal("Segunda", (string)Servicio.Filas(Servicio.Get("/familia/" + (string)alta["returnValue"]))[0]["DESCFAM"]);
+            Assert.Single(Servicio.Filas(Servicio.Get("/familia/all", "&where=" + System.Uri.EscapeDataString("CODFAM = 'FAMT'"))));
         }
 
         [Fact]

@@ -1678,7 +1678,7 @@ namespace A3Bridge.Services.A3ERP
 
         public ElementosResultado getFamilias(string where = "", int offset = 0)
         {
-            where += "FICHERO = 'Estadis' ";
+            where += (where == "" ? "" : " and ") + "FICHERO = 'Estadis' ";
             return this.obtenerRegistros("FAMILIAS", "ID", offset, 10, where);
         }
 
@@ -2052,7 +2052,7 @@ namespace A3Bridge.Services.A3ERP
 
         public ElementosResultado getTiposClientes(string where = "", int offset = 0)
         {
-            where += "FICHERO = 'DescCli' ";
+            where += (where == "" ? "" : " and ") + "FICHERO = 'DescCli' ";
             return this.obtenerRegistros("FAMILIAS", "ID", offset, 10, where);
         }
 
