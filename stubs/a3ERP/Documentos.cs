@@ -117,7 +117,7 @@ namespace a3ERPActiveXNET
                 cabecera[campoId] = id.ToString();
                 Inserta(tablaCabecera, cabecera);
             }
-            decimal numero = Siguiente("NUMLIN", tablaLineas, " where " + campoId + " = " + id);
+            decimal numero = Siguiente("NUMLIN", tablaLineas, " where " + campoId + " = @p0", (int)id);
             foreach (Dictionary<string, string> datosLinea in lineas)
             {
                 datosLinea[campoId] = id.ToString();
@@ -128,9 +128,9 @@ namespace a3ERPActiveXNET
             return id;
         }
 
-        private static decimal Siguiente(string campo, string tabla, string where)
+        private static decimal Siguiente(string campo, string tabla, string where, params object[] valores)
         {
-            return decimal.Parse(BaseDatosA3.Consulta("select IFNULL(MAX(" + campo + "), 0) + 1 as SIGUIENTE from " + tabla + where)
+            return decimal.Parse(BaseDatosA3.Consulta("select IFNULL(MAX(" + campo + "), 0) + 1 as SIGUIENTE from " + tabla + where, valores)
                 .Rows[0]["SIGUIENTE"].ToString());
         }
 

@@ -17,7 +17,7 @@ namespace A3Bridge.Tests
 
         private static int Lineas(string tabla, string campo, string id)
         {
-            return Servicio.Consulta("select * from " + tabla + " where " + campo + " = " + id).Rows.Count;
+            return Servicio.Consulta("select * from " + tabla + " where " + campo + " = @p0", id).Rows.Count;
         }
 
         [Fact]
@@ -30,12 +30,12 @@ namespace A3Bridge.Tests
             JObject ajustada = Factura("26.03");
             Assert.True((bool)ajustada["ok"], (string)ajustada["error_message"]);
             string id = (string)ajustada["returnValue"];
-            Assert.Equal("0,03", Servicio.Consulta("select PrcMonedaMasIVA from LINEFACT where IDFACTURA = " + id + " and CODART = 'AJUSTE'").Rows[0][0]);
+            Assert.Equal("0,03", Servicio.Consulta("select PrcMonedaMasIVA from LINEFACT where IDFACTURA = @p0 and CODART = @p1", id, "AJUSTE").Rows[0][0]);
 
             JObject rechazada = Factura("27");
             Assert.False((bool)rechazada["ok"]);
             Assert.StartsWith("Hay un descuadre de mas de 0.05", (string)rechazada["error_message"]);
-            Assert.Equal(0, Servicio.Consulta("select * from CABEFACT where IDFACTURA > " + id).Rows.Count);
+            Assert.Equal(0, Servicio.Consulta("select * from CABEFACT where IDFACTURA > @p0", int.Parse(id)).Rows.Count);
         }
 
         [Fact]
@@ -72,7 +72,7 @@ namespace A3Bridge.Tests
                 + "{\"CUENTA\": \"5720000000\", \"DEBE\": \"100\"}, {\"CUENTA\": \"700\", \"HABER\": \"100\"}]");
             Assert.True((bool)asiento["ok"], (string)asiento["error_message"]);
             Assert.Equal(2, Lineas("APUNTES", "IDASIENTO", (string)asiento["returnValue"]));
-            Assert.Equal("Bancos", Servicio.Consulta("select DESCCUE from Cuentas where CUENTA = '5720000000'").Rows[0][0]);
+            Assert.Equal("Bancos", Servicio.Consulta("select DESCCUE from Cuentas where CUENTA = @p0", "5720000000").Rows[0][0]);
 
             JObject sinCuenta = Servicio.Envia(HttpMethod.Post, "/asiento", "\"FECHA\": \"2026-12-14\", \"apuntes\": [{\"CUENTA\": \"6290000001\", \"DEBE\": \"1\"}]");
             Assert.False((bool)sinCuenta["ok"]);

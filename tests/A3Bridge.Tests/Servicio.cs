@@ -96,15 +96,19 @@ namespace A3Bridge.Tests
         }
 
         /// <summary>
-        /// Reads a company's database straight from the SQL Server stand-in.
+        /// Reads DEMO's database straight from the SQL Server stand-in; the values are @p0, @p1…
         /// </summary>
-        public static DataTable Consulta(string sql, string empresa = "DEMO")
+        public static DataTable Consulta(string sql, params object[] valores)
         {
             string servidor = Environment.GetEnvironmentVariable("A3ERP_SERVIDOR_SQL") ?? "localhost,1433";
             DataTable tabla = new DataTable();
-            using (SqlConnection conexion = new SqlConnection("Data Source=" + servidor + ";Initial Catalog=" + empresa + ";User ID=pruebas"))
+            using (SqlConnection conexion = new SqlConnection("Data Source=" + servidor + ";Initial Catalog=DEMO;User ID=pruebas"))
             using (SqlDataAdapter adaptador = new SqlDataAdapter(sql, conexion))
             {
+                for (int i = 0; i < valores.Length; i++)
+                {
+                    adaptador.SelectCommand.Parameters.AddWithValue("@p" + i, valores[i]);
+                }
                 adaptador.Fill(tabla);
             }
             return tabla;
