@@ -204,6 +204,10 @@ namespace A3Bridge
                     }
                 }
 
+                if (GetValor("Password_A3ERP_Ciph", CLAVE_REGISTRO).Equals(""))
+                {
+                    return "";
+                }
                 byte[] sPass = Convert.FromBase64String(GetValor("Password_A3ERP_Ciph", CLAVE_REGISTRO));
                 byte[] resultado = Decryption(sPass, false);
                 if (resultado == null)

@@ -150,10 +150,18 @@ namespace a3ERPActiveXNET
             }
         }
 
+        /// <summary>
+        /// a3ERP refuses a document for a client or supplier that it doesn't hold.
+        /// </summary>
         protected void NuevoDeCompraOVenta(string fecha, string codigo, bool esCompra)
         {
+            string campo = esCompra ? "CODPRO" : "CODCLI";
+            if (BaseDatosA3.Consulta("select " + campo + " from " + (esCompra ? "PROVEED" : "Clientes") + " where " + campo + " = @p0", codigo).Rows.Count == 0)
+            {
+                throw new Exception("No existe el " + (esCompra ? "proveedor " : "cliente ") + codigo);
+            }
             NuevoDocumento(fecha);
-            set_AsStringCab(esCompra ? "CODPRO" : "CODCLI", codigo);
+            set_AsStringCab(campo, codigo);
             set_AsStringCab("ESCOMPRA", esCompra ? "T" : "F");
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for a3ERP's ActiveX object Maestro (a3ERPActiveXNET), which only an a3ERP installation
 // provides: a cursor over one master table of the open company, kept in the SQL Server stand-in.
-// Guarda fills what a3ERP fills (an identity ID, the CUENTA of clients and suppliers) and writes
-// REPLOG as a3ERP does.
+// Guarda fills what a3ERP fills (an identity ID, the CUENTA of clients and suppliers, opened in
+// Cuentas too) and writes REPLOG as a3ERP does.
 namespace a3ERPActiveXNET
 {
     using System;
@@ -171,6 +171,7 @@ namespace a3ERPActiveXNET
                     + " where " + string.Join(" and ", claves.Select((c, i) => "\"" + c + "\" = @p" + (columnas.Count + i))),
                     valores.ToArray());
             }
+            AbreCuenta();
             List<string> valoresClave = claves.Select(c => registro[c]).ToList();
             EscribeReplog(alta ? "ALT" : "MOD", valoresClave);
             Estado = EstadoEntidad.estACTIVO;
@@ -194,6 +195,20 @@ namespace a3ERPActiveXNET
             {
                 registro["CUENTA"] = raiz + registro[claves[0]].Trim().PadLeft(7, '0');
                 modificados.Add("CUENTA");
+            }
+        }
+
+        /// <summary>
+        /// a3ERP opens a client's or supplier's account in the chart of accounts, named after it.
+        /// </summary>
+        private void AbreCuenta()
+        {
+            string campoNombre = nombre.Equals("Clientes", StringComparison.OrdinalIgnoreCase) ? "NOMCLI"
+                : nombre.Equals("PROVEED", StringComparison.OrdinalIgnoreCase) ? "NOMPRO" : null;
+            if (campoNombre != null && registro["CUENTA"] != ""
+                && BaseDatosA3.Consulta("select CUENTA from Cuentas where CUENTA = @p0", registro["CUENTA"]).Rows.Count == 0)
+            {
+                BaseDatosA3.Ejecuta("insert into Cuentas (CUENTA, DESCCUE) values (@p0, @p1)", registro["CUENTA"], registro[campoNombre]);
             }
         }
 

@@ -6,9 +6,12 @@ namespace A3Bridge.Tests
 {
     public class DocumentosTests
     {
-        private static JObject Factura(string importeCobro)
+        private static readonly JObject cliente = Servicio.Envia(HttpMethod.Post, "/cliente", "\"CODCLI\": \"\", \"NOMCLI\": \"Cliente de documentos\"");
+        private static readonly string proveedor = (string)Servicio.Envia(HttpMethod.Post, "/proveedor", "\"CODPRO\": \"\", \"NOMPRO\": \"Proveedor de documentos\"")["returnValue"];
+
+        private static JObject Factura(string importeCobro, string codigoCliente = null)
         {
-            return Servicio.Envia(HttpMethod.Post, "/factura", "\"EsDeCompra\": \"false\", \"FECHA\": \"2026-12-14\", \"CODCLI\": \"1\", "
+            return Servicio.Envia(HttpMethod.Post, "/factura", "\"EsDeCompra\": \"false\", \"FECHA\": \"2026-12-14\", \"CODCLI\": \"" + (codigoCliente ?? (string)cliente["returnValue"]) + "\", "
                 + "\"tolerancia_descuadre\": \"0.05\", \"id_articulo_descuadre_venta\": \"AJUSTE\", \"iva_descuadre\": \"ORD21\", "
                 + "\"lineas\": [{\"CODART\": \"1\", \"UNIDADES\": \"2\", \"PrcMonedaMasIVA\": \"10.50\", \"TIPIVA\": \"ORD21\"}, "
                 + "{\"CODART\": \"2\", \"UNIDADES\": \"1\", \"PrcMonedaMasIVA\": \"5\", \"DESCLIN\": \"Otro\"}], "
@@ -39,6 +42,19 @@ namespace A3Bridge.Tests
         }
 
         [Fact]
+        public void FacturaDeUnClienteQueNoExisteSeRechaza()
+        {
+            int cabeceras = Servicio.Consulta("select * from CABEFACT").Rows.Count;
+            int lineas = Servicio.Consulta("select * from LINEFACT").Rows.Count;
+
+            JObject rechazada = Factura("26", "999");
+            Assert.False((bool)rechazada["ok"]);
+            Assert.Equal("No existe el cliente 999", (string)rechazada["error_message"]);
+            Assert.Equal(cabeceras, Servicio.Consulta("select * from CABEFACT").Rows.Count);
+            Assert.Equal(lineas, Servicio.Consulta("select * from LINEFACT").Rows.Count);
+        }
+
+        [Fact]
         public void FacturaSeEliminaSoloConEsDeCompra()
         {
             string id = (string)Factura("26")["returnValue"];
@@ -55,7 +71,7 @@ namespace A3Bridge.Tests
         [Fact]
         public void AlbaranSeCreaYSeElimina()
         {
-            JObject albaran = Servicio.Envia(HttpMethod.Post, "/albaran", "\"EsDeCompra\": \"true\", \"FECHA\": \"2026-12-14\", \"CODPRO\": \"1\", "
+            JObject albaran = Servicio.Envia(HttpMethod.Post, "/albaran", "\"EsDeCompra\": \"true\", \"FECHA\": \"2026-12-14\", \"CODPRO\": \"" + proveedor + "\", "
                 + "\"lineas\": [{\"CODART\": \"1\", \"UNIDADES\": \"3\"}]");
             Assert.True((bool)albaran["ok"], (string)albaran["error_message"]);
             string id = (string)albaran["returnValue"];
@@ -66,10 +82,10 @@ namespace A3Bridge.Tests
         }
 
         [Fact]
-        public void AsientoCreaLaCuentaQueFaltaDesdeSuNivelSuperior()
+        public void AsientoAUnClienteNuevoYALaCuentaQueFaltaDesdeSuNivelSuperior()
         {
             JObject asiento = Servicio.Envia(HttpMethod.Post, "/asiento", "\"FECHA\": \"2026-12-14\", \"apuntes\": ["
-                + "{\"CUENTA\": \"5720000000\", \"DEBE\": \"100\"}, {\"CUENTA\": \"700\", \"HABER\": \"100\"}]");
+                + "{\"CUENTA\": \"5720000000\", \"DEBE\": \"100\"}, {\"CUENTA\": \"" + (string)cliente["cuenta"] + "\", \"HABER\": \"100\"}]");
             Assert.True((bool)asiento["ok"], (string)asiento["error_message"]);
             Assert.Equal(2, Lineas("APUNTES", "IDASIENTO", (string)asiento["returnValue"]));
             Assert.Equal("Bancos", Servicio.Consulta("select DESCCUE from Cuentas where CUENTA = @p0", "5720000000").Rows[0][0]);

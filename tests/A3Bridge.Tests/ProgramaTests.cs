@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using Nancy.Hosting.Self;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace A3Bridge.Tests
@@ -32,24 +34,56 @@ namespace A3Bridge.Tests
             return false;
         }
 
+        /// <summary>
+        /// Starts A3Bridge.exe as a user does, with the service on a free port; gives that port.
+        /// </summary>
+        private static string Arranca(Parametros parametros, out Process programa)
+        {
+            string puerto = Servicio.PuertoLibre().ToString();
+            parametros.PuertoAPIREST = puerto;
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "A3Bridge.exe");
+            programa = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" reg_current_user dont_check_process_running") { UseShellExecute = false });
+            Assert.True(Responde("http://localhost:" + puerto + "/A3ERP/version?" + Servicio.CabeceraGet));
+            return puerto;
+        }
+
         [Fact]
         public void ArrancaConLaVentanaYElServicioEnElPuertoConfigurado()
         {
             Parametros parametros = new Parametros();
             parametros.setUsarCurrentUser(true);
-            string puerto = Servicio.PuertoLibre().ToString();
-            parametros.PuertoAPIREST = puerto;
-
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "A3Bridge.exe");
-            Process programa = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" reg_current_user dont_check_process_running") { UseShellExecute = false });
+            Process programa = null;
             try
             {
-                Assert.True(Responde("http://localhost:" + puerto + "/A3ERP/version?" + Servicio.CabeceraGet));
+                Arranca(parametros, out programa);
                 Assert.False(ProcessChecker.IsOnlyProcess("A3Bridge"));
             }
             finally
             {
-                programa.Kill();
+                programa?.Kill();
+            }
+        }
+
+        [Fact]
+        public async Task SinContrasenaGuardadaUnaLlamadaLlegaAA3ERP()
+        {
+            Parametros parametros = new Parametros();
+            parametros.setUsarCurrentUser(true);
+            parametros.UserA3ERP = "pruebas";
+            parametros.SetValor("Password_A3ERP_Ciph", "");
+            Process programa = null;
+            try
+            {
+                string puerto = Arranca(parametros, out programa);
+                using (HttpClient cliente = new HttpClient())
+                {
+                    JObject respuesta = JObject.Parse(await cliente.GetStringAsync("http://localhost:" + puerto + "/A3ERP/cliente/all?offset=0&" + Servicio.CabeceraGet));
+                    Assert.True((bool)respuesta["ok"], (string)respuesta["error_message"]);
+                }
+            }
+            finally
+            {
+                programa?.Kill();
             }
         }
 
