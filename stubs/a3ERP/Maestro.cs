@@ -180,6 +180,15 @@ namespace a3ERPActiveXNET
         }
 
         /// <summary>
+        /// The first value for the clients' master, the second for the suppliers', null for any other.
+        /// </summary>
+        private string SegunClientesOProveedores(string deClientes, string deProveedores)
+        {
+            return nombre.Equals("Clientes", StringComparison.OrdinalIgnoreCase) ? deClientes
+                : nombre.Equals("PROVEED", StringComparison.OrdinalIgnoreCase) ? deProveedores : null;
+        }
+
+        /// <summary>
         /// What a3ERP fills on a new record: an identity ID, and the account of a client or supplier.
         /// </summary>
         private void Rellena()
@@ -189,8 +198,7 @@ namespace a3ERPActiveXNET
                 registro["ID"] = BaseDatosA3.Consulta("select IFNULL(MAX(ID), 0) + 1 as ID from " + Tabla).Rows[0]["ID"].ToString();
                 modificados.Add("ID");
             }
-            string raiz = nombre.Equals("Clientes", StringComparison.OrdinalIgnoreCase) ? "430"
-                : nombre.Equals("PROVEED", StringComparison.OrdinalIgnoreCase) ? "400" : null;
+            string raiz = SegunClientesOProveedores("430", "400");
             if (raiz != null && registro["CUENTA"] == "")
             {
                 registro["CUENTA"] = raiz + registro[claves[0]].Trim().PadLeft(7, '0');
@@ -203,8 +211,7 @@ namespace a3ERPActiveXNET
         /// </summary>
         private void AbreCuenta()
         {
-            string campoNombre = nombre.Equals("Clientes", StringComparison.OrdinalIgnoreCase) ? "NOMCLI"
-                : nombre.Equals("PROVEED", StringComparison.OrdinalIgnoreCase) ? "NOMPRO" : null;
+            string campoNombre = SegunClientesOProveedores("NOMCLI", "NOMPRO");
             if (campoNombre != null && registro["CUENTA"] != ""
                 && BaseDatosA3.Consulta("select CUENTA from Cuentas where CUENTA = @p0", registro["CUENTA"]).Rows.Count == 0)
             {
