@@ -78,7 +78,10 @@ namespace A3Bridge
 
             if (obj is IDictionary)
             {
-                return obj as Dictionary<string, object>;
+                foreach (DictionaryEntry item in (IDictionary)obj)
+                {
+                    result.Add(item.Key.ToString(), item.Value);
+                }
             } 
             else if (obj is ExpandoObject)
             {
@@ -141,16 +144,17 @@ namespace A3Bridge
 
             int num;
             string numString = obj.ToString();
-            // Decimal, double and float values are rounded to whole numbers by formatting with N0
-            // before parsing. Text such as "12.7" is not rounded and falls back to the default.
+            // Decimal, double and float values are rounded to whole numbers by formatting with F0,
+            // which has no group separators, before parsing. Text such as "12.7" is not rounded
+            // and falls back to the default.
             if (obj is decimal)
-                numString = ((decimal)obj).ToString("N0");
+                numString = ((decimal)obj).ToString("F0");
 
             if (obj is double)
-                numString = ((double)obj).ToString("N0");
+                numString = ((double)obj).ToString("F0");
 
             if (obj is float)
-                numString = ((float)obj).ToString("N0");
+                numString = ((float)obj).ToString("F0");
 
             if (!int.TryParse(numString, out num))
                 num = valorPorDefecto;
@@ -196,10 +200,10 @@ namespace A3Bridge
         /// <param name="format">N2 significa 2 decimales N0 es sin decimales</param>
         public static string ToStringNumber(this object obj, string format = "N2")
         {
-            // The value is first reduced to its digits by ToNumber, and any comma in the formatted
-            // result is replaced by a point.
+            // The value is first reduced to its digits by ToNumber, then formatted with no group
+            // separator, and any comma in the formatted result is replaced by a point.
             string numString = obj.ToString();
-            return numString.ToNumber().ToString(format).Replace(',', '.');
+            return numString.ToNumber().ToString(format, new NumberFormatInfo { NumberGroupSeparator = "" }).Replace(',', '.');
         }
 
         /// <summary>
@@ -229,8 +233,10 @@ namespace A3Bridge
                         break;
 
                     // Comma and point both become the current decimal separator, so "12,50" and
-                    // "12.50" read alike. With entero, the first separator ends the read, so
-                    // "12,50" gives 12.
+                    // "12.50" read alike; only the last one counts, so "1.234,50" and "1,234.50"
+                    // give 1234.50. With entero, the first separator ends the read, so "12,50"
+                    // gives 12.
+                    strNumeros = strNumeros.Replace(NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator, "");
                     strNumeros += NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator;
                 }
             }

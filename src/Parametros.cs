@@ -237,10 +237,26 @@ namespace A3Bridge
             get { return GetValor("UserICS", CLAVE_REGISTRO); }
             set { SetValor("UserICS", value, CLAVE_REGISTRO); }
         }
+        /// <summary>
+        /// Kept RSA-encrypted in Password_ICS_Ciph, as PasswordA3ERP. A plaintext PasswordICS
+        /// left by an earlier version is read until the next assignment clears it.
+        /// </summary>
         public string PasswordICS
         {
-            get { return GetValor("PasswordICS", CLAVE_REGISTRO); }
-            set { SetValor("PasswordICS", value, CLAVE_REGISTRO); }
+            get
+            {
+                if (GetValor("Password_ICS_Ciph", CLAVE_REGISTRO).Equals(""))
+                {
+                    return GetValor("PasswordICS", CLAVE_REGISTRO);
+                }
+                byte[] resultado = Decryption(Convert.FromBase64String(GetValor("Password_ICS_Ciph", CLAVE_REGISTRO)), false);
+                return resultado == null ? "" : new UnicodeEncoding().GetString(resultado);
+            }
+            set
+            {
+                SetValor("Password_ICS_Ciph", Convert.ToBase64String(Encryption(new UnicodeEncoding().GetBytes(value), false)), CLAVE_REGISTRO);
+                SetValor("PasswordICS", "", CLAVE_REGISTRO);
+            }
         }
         public string URLICS
         {

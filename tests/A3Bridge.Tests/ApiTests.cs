@@ -38,6 +38,8 @@ namespace A3Bridge.Tests
             JObject a3Nuevo = Servicio.Get("/version", "", "bridge_header[key]=k&bridge_header[company]=DEMO&bridge_header[version_minima_bridge]=2.5&bridge_header[version_minima_a3]=12.1.4.0");
             Assert.False((bool)a3Nuevo["ok"]);
             Assert.Contains("Es necesario actualizar A3ERP", (string)a3Nuevo["error_message"]);
+
+            Assert.Equal("2.5", Servicio.Texto(HttpMethod.Get, "/version?" + Servicio.CabeceraGet.Replace("11.0.0.0", "12.1.3.0")));
         }
 
         [Fact]

@@ -9,12 +9,14 @@ namespace A3Bridge.Tests
         private static readonly JObject cliente = Servicio.Envia(HttpMethod.Post, "/cliente", "\"CODCLI\": \"\", \"NOMCLI\": \"Cliente de documentos\"");
         private static readonly string proveedor = (string)Servicio.Envia(HttpMethod.Post, "/proveedor", "\"CODPRO\": \"\", \"NOMPRO\": \"Proveedor de documentos\"")["returnValue"];
 
-        private static JObject Factura(string importeCobro, string codigoCliente = null)
+        private const string LineasFactura = "{\"CODART\": \"1\", \"UNIDADES\": \"2\", \"PrcMonedaMasIVA\": \"10.50\", \"TIPIVA\": \"ORD21\"}, "
+            + "{\"CODART\": \"2\", \"UNIDADES\": \"1\", \"PrcMonedaMasIVA\": \"5\", \"DESCLIN\": \"Otro\"}";
+
+        private static JObject Factura(string importeCobro, string codigoCliente = null, string lineas = LineasFactura)
         {
             return Servicio.Envia(HttpMethod.Post, "/factura", "\"EsDeCompra\": \"false\", \"FECHA\": \"2026-12-14\", \"CODCLI\": \"" + (codigoCliente ?? (string)cliente["returnValue"]) + "\", "
                 + "\"tolerancia_descuadre\": \"0.05\", \"id_articulo_descuadre_venta\": \"AJUSTE\", \"iva_descuadre\": \"ORD21\", "
-                + "\"lineas\": [{\"CODART\": \"1\", \"UNIDADES\": \"2\", \"PrcMonedaMasIVA\": \"10.50\", \"TIPIVA\": \"ORD21\"}, "
-                + "{\"CODART\": \"2\", \"UNIDADES\": \"1\", \"PrcMonedaMasIVA\": \"5\", \"DESCLIN\": \"Otro\"}], "
+                + "\"lineas\": [" + lineas + "], "
                 + "\"cobros\": [{\"IMPORTE\": \"" + importeCobro + "\"}]");
         }
 
@@ -39,6 +41,9 @@ namespace A3Bridge.Tests
             Assert.False((bool)rechazada["ok"]);
             Assert.StartsWith("Hay un descuadre de mas de 0.05", (string)rechazada["error_message"]);
             Assert.Equal(0, Servicio.Consulta("select * from CABEFACT where IDFACTURA > @p0", int.Parse(id)).Rows.Count);
+
+            JObject conMiles = Factura("1234.50", null, "{\"CODART\": \"1\", \"UNIDADES\": \"1\", \"PrcMonedaMasIVA\": \"1,234.50\"}");
+            Assert.True((bool)conMiles["ok"], (string)conMiles["error_message"]);
         }
 
         [Fact]

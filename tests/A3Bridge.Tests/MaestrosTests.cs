@@ -21,6 +21,9 @@ namespace A3Bridge.Tests
             JObject cambio = Servicio.Envia(HttpMethod.Post, "/cliente", "\"CODCLI\": \"" + codigo + "\", \"NOMCLI\": \"Cliente renombrado\"");
             Assert.True((bool)cambio["ok"], (string)cambio["error_message"]);
             Assert.Equal("Cliente renombrado", (string)Servicio.Filas(Servicio.Get("/cliente/" + codigo))[0]["NOMCLI"]);
+
+            string descuento = (string)Servicio.Envia(HttpMethod.Post, "/DescuentoCli", "\"ID\": \"\", \"CODART\": \"1\", \"CODCLI\": \"" + codigo + "\", \"DESC1\": \"5\"")["returnValue"];
+            Assert.Equal(codigo, (string)Servicio.Filas(Servicio.Get("/DescuentoCli/" + descuento))[0]["CODCLI"]);
         }
 
         [Fact]
@@ -62,6 +65,7 @@ namespace A3Bridge.Tests
             Assert.Equal((string)alta["returnValue"], (string)cambio["returnValue"]);
             Assert.Equal("Segunda", (string)Servicio.Filas(Servicio.Get("/familia/" + (string)alta["returnValue"]))[0]["DESCFAM"]);
             Assert.Single(Servicio.Filas(Servicio.Get("/familia/all", "&where=" + System.Uri.EscapeDataString("CODFAM = 'FAMT'"))));
+            Assert.Empty(Servicio.Filas(Servicio.Get("/tipoCliente/all", "&where=" + System.Uri.EscapeDataString("CODFAM = 'FAMT'"))));
         }
 
         [Fact]

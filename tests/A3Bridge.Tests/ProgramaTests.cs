@@ -98,6 +98,10 @@ namespace A3Bridge.Tests
             leido.setUsarCurrentUser(true);
             Assert.Equal("contraseña secreta", leido.PasswordA3ERP);
             Assert.NotEqual("", guardado.GetValor("Password_A3ERP_Ciph"));
+
+            guardado.PasswordICS = "clave de ICS";
+            Assert.Equal("clave de ICS", leido.PasswordICS);
+            Assert.Equal("", guardado.GetValor("PasswordICS"));
         }
 
         [Fact]

@@ -230,7 +230,8 @@ namespace A3Bridge.Services.A3ERP
                         }
                         else if (int.Parse(version_minima_a3[2]) == int.Parse(actual_version_a3[2]))
                         {
-                            if (int.Parse(version_minima_a3[3]) > int.Parse(actual_version_a3[3]))
+                            // VERSION.REVISION.PARCHE may give only three parts: a missing fourth counts as 0
+                            if (int.Parse(version_minima_a3[3]) > (actual_version_a3.Length > 3 ? int.Parse(actual_version_a3[3]) : 0))
                             {
                                 necesario_actualizar = true;
                             }
@@ -371,7 +372,7 @@ namespace A3Bridge.Services.A3ERP
 
                 return new Resultado()
                 {
-                    error_message = (ex.Message + " " + ex.StackTrace).ToUtf8(),
+                    error_message = (err_msg + " " + ex.StackTrace).ToUtf8(),
                     ok = false
                 };
             }
@@ -454,7 +455,7 @@ namespace A3Bridge.Services.A3ERP
 
                 return new Resultado()
                 {
-                    error_message = ex.Message.ToUtf8(),
+                    error_message = err_msg.ToUtf8(),
                     ok = false
                 };
             }
@@ -527,7 +528,7 @@ namespace A3Bridge.Services.A3ERP
 
                 return new Resultado()
                 {
-                    error_message = ex.Message.ToUtf8(),
+                    error_message = err_msg.ToUtf8(),
                     ok = false
                 };
             }
@@ -691,7 +692,7 @@ namespace A3Bridge.Services.A3ERP
 
                 return new Resultado()
                 {
-                    error_message = ex.Message.ToUtf8(),
+                    error_message = err_msg.ToUtf8(),
                     ok = false
                 };
             }
@@ -770,7 +771,7 @@ namespace A3Bridge.Services.A3ERP
 
                 return new Resultado()
                 {
-                    error_message = ex.Message.ToUtf8(),
+                    error_message = err_msg.ToUtf8(),
                     ok = false
                 };
             }
@@ -1141,7 +1142,7 @@ namespace A3Bridge.Services.A3ERP
 
                 return new Resultado()
                 {
-                    error_message = ex.Message.ToUtf8(),
+                    error_message = err_msg.ToUtf8(),
                     ok = false
                 };
             }
@@ -1177,6 +1178,7 @@ namespace A3Bridge.Services.A3ERP
                             ok = true
                         };
                     }
+                    throw new Exception("No se encuentra el maestro " + maestro + " con código de a3ERP " + codigo_valor);
                 }
                 return new Resultado
                 {
@@ -1283,7 +1285,7 @@ namespace A3Bridge.Services.A3ERP
 
                 return new Resultado()
                 {
-                    error_message = ex.Message.ToUtf8(),
+                    error_message = err_msg.ToUtf8(),
                     ok = false
                 };
             }
