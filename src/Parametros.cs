@@ -245,11 +245,12 @@ namespace A3Bridge
         {
             get
             {
-                if (GetValor("Password_ICS_Ciph", CLAVE_REGISTRO).Equals(""))
+                string cifrada = GetValor("Password_ICS_Ciph", CLAVE_REGISTRO);
+                if (cifrada.Equals(""))
                 {
                     return GetValor("PasswordICS", CLAVE_REGISTRO);
                 }
-                byte[] resultado = Decryption(Convert.FromBase64String(GetValor("Password_ICS_Ciph", CLAVE_REGISTRO)), false);
+                byte[] resultado = Decryption(Convert.FromBase64String(cifrada), false);
                 return resultado == null ? "" : new UnicodeEncoding().GetString(resultado);
             }
             set
