@@ -11,7 +11,7 @@ namespace A3Bridge
     /// <summary>
     /// Forwards log lines to the main form. Program.formMain must be set before Log is called.
     /// </summary>
-    public class LoggerFomulario : ILogger
+    public class LoggerFormulario : ILogger
     {
         public void Log(string mensaje)
         {

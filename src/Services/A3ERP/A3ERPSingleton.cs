@@ -786,7 +786,7 @@ namespace A3Bridge.Services.A3ERP
             }
         }
 
-        public Resultado setElemementoObsoleto(string codigo_a3erp, String maestro, String campo_codigo)
+        public Resultado setElementoObsoleto(string codigo_a3erp, String maestro, String campo_codigo)
         {
             a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
 
@@ -892,7 +892,7 @@ namespace A3Bridge.Services.A3ERP
             }
         }
 
-        public Resultado setElemementoBloqueado(string codigo_a3erp, String maestro, String campo_codigo)
+        public Resultado setElementoBloqueado(string codigo_a3erp, String maestro, String campo_codigo)
         {
             a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
 
@@ -1471,7 +1471,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaArticulo(string id)
         {
-            return this.setElemementoObsoleto(id, "Articulo", "CODART");
+            return this.setElementoObsoleto(id, "Articulo", "CODART");
         }
 
         public Resultado reactivarArticulo(string id)
@@ -1527,7 +1527,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaBanco(string id)
         {
-            return this.setElemementoObsoleto(id, "BANCOS", "CODBAN");
+            return this.setElementoObsoleto(id, "BANCOS", "CODBAN");
         }
 
         public ElementosResultado getBancosModificados(string fecha_ultima_actualizacion_a3, string idrep_ultima_sincronizacion_a3, int offset = 0)
@@ -1564,7 +1564,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaCliente(string id)
         {
-            return this.setElemementoObsoleto(id, "Clientes", "CODCLI");
+            return this.setElementoObsoleto(id, "Clientes", "CODCLI");
         }
 
         public Resultado reactivaCliente(string id)
@@ -1691,7 +1691,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaFamilia(string id)
         {
-            return setElemementoObsoleto(id, "FAMILIAS", "ID");
+            return setElementoObsoleto(id, "FAMILIAS", "ID");
         }
 
         public ElementosResultado getFamiliasModificadas(string fecha_ultima_actualizacion_a3, string idrep_ultima_sincronizacion_a3, int offset = 0)
@@ -1727,7 +1727,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaFormaPago(string id)
         {
-            return setElemementoObsoleto(id, "FORMAPAG", "FORPAG");
+            return setElementoObsoleto(id, "FORMAPAG", "FORPAG");
         }
 
         public ElementosResultado getFormasPagoModificadas(string fecha_ultima_actualizacion_a3, string idrep_ultima_sincronizacion_a3, int offset = 0)
@@ -1760,7 +1760,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaDocumentoPago(string id)
         {
-            return setElemementoObsoleto(id, "DOCUPAGO", "DOCPAG");
+            return setElementoObsoleto(id, "DOCUPAGO", "DOCPAG");
         }
 
         public ElementosResultado getDocumentosPagoModificados(string fecha_ultima_actualizacion_a3, string idrep_ultima_sincronizacion_a3, int offset = 0)
@@ -1830,7 +1830,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaProveedor(string id)
         {
-            return this.setElemementoObsoleto(id, "PROVEED", "CODPRO");
+            return this.setElementoObsoleto(id, "PROVEED", "CODPRO");
         }
 
         public Resultado reactivaProveedor(string id)
@@ -2065,7 +2065,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaTipoCliente(string id)
         {
-            return setElemementoObsoleto(id, "FAMILIAS", "ID");
+            return setElementoObsoleto(id, "FAMILIAS", "ID");
         }
 
         public ElementosResultado getTiposClienteModificados(string fecha_ultima_actualizacion_a3, string idrep_ultima_sincronizacion_a3, int offset = 0)
@@ -2098,7 +2098,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado bajaUnidadMedida(string id)
         {
-            return this.setElemementoObsoleto(id, "__TIPOSUNIDADES", "ID");
+            return this.setElementoObsoleto(id, "__TIPOSUNIDADES", "ID");
         }
 
         public ElementosResultado getUnidadMedidaPorAbreviatura(string abreviatura)
@@ -2106,7 +2106,7 @@ namespace A3Bridge.Services.A3ERP
             return this.obtenerRegistros("__TIPOSUNIDADES", "ABREVIATURA", 0, 50, "ABREVIATURA ='" + EscapeSql(abreviatura) + "'");
         }
 
-        public ElementosResultado getUnidadMedidaPoID(string codigo)
+        public ElementosResultado getUnidadMedidaPorID(string codigo)
         {
             return this.obtenerRegistros("__TIPOSUNIDADES", "ABREVIATURA", 0, 50, "ID = '" + EscapeSql(codigo) + "'");
         }
