@@ -67,7 +67,7 @@ namespace A3Bridge
         {
             // True means the single-instance check runs. Passing dont_check_process_running turns
             // it off.
-            bool dontCheckRunning = true;
+            bool checkRunning = true;
 
             foreach (string valor in args)
             {
@@ -77,10 +77,10 @@ namespace A3Bridge
                     ICSSingleton.Instance.Parametros.setUsarCurrentUser(true);
 
                 if (valor.ToLower().Contains("dont_check_process_running"))
-                    dontCheckRunning = false;
+                    checkRunning = false;
             }
 
-            if (dontCheckRunning)
+            if (checkRunning)
             {
                 // If another instance is running, exit before any UI is created.
                 if (!ProcessChecker.IsOnlyProcess("A3Bridge"))

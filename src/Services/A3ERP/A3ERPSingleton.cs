@@ -581,12 +581,12 @@ namespace A3Bridge.Services.A3ERP
                 }
                 entidad.Guarda(false);
 
-                int valueof = entidad.get_AsInteger("ID");
+                int id = entidad.get_AsInteger("ID");
                 string codigo_a3erp = entidad["CODFAM"];
 
                 return new Resultado()
                 {
-                    returnValue = valueof.ToString(),
+                    returnValue = id.ToString(),
                     ok = true
                 };
             }
@@ -635,8 +635,8 @@ namespace A3Bridge.Services.A3ERP
 
                 int codigo_valor = AccesoDatos.ToInt(getValue<String>(data, "ID", "", true), 0);
                 bool updateOrCreate = true;
-                string unidad_medida_ = getValue<String>(data, "ABREVIATURA", "", true);
-                var antigua_um = this.getUnidadMedidaPorAbreviatura(unidad_medida_);
+                string abreviatura = getValue<String>(data, "ABREVIATURA", "", true);
+                var antigua_um = this.getUnidadMedidaPorAbreviatura(abreviatura);
                 if (antigua_um.returnValue == "[]")
                 {//create
                     updateOrCreate = false;
@@ -654,7 +654,7 @@ namespace A3Bridge.Services.A3ERP
                 }
                 else
                 {
-                    entidad.Buscar(unidad_medida_);
+                    entidad.Buscar(abreviatura);
                     entidad.Edita();
                     bool asignaUMSuccessul = AsignaDatosUM(campo_codigo, entidad, data);
                     entidad.Guarda(true);
@@ -745,12 +745,12 @@ namespace A3Bridge.Services.A3ERP
                 }
                 entidad.Guarda(false);
 
-                int valueof = entidad.get_AsInteger("ID");
+                int id = entidad.get_AsInteger("ID");
                 string codigo_a3erp = entidad["CODFAM"];
 
                 return new Resultado()
                 {
-                    returnValue = valueof.ToString(),
+                    returnValue = id.ToString(),
                     ok = true
                 };
             }
@@ -2686,16 +2686,16 @@ namespace A3Bridge.Services.A3ERP
                     if (cuenta != cuenta_a_buscar)
                     {
                         //Crea la cuenta en el maestro
-                        a3ERPActiveXNET.Maestro cuentasX = (new a3ERPActiveXNET.Maestro());
-                        cuentasX.Iniciar("Cuentas");
+                        a3ERPActiveXNET.Maestro cuenta_nueva = (new a3ERPActiveXNET.Maestro());
+                        cuenta_nueva.Iniciar("Cuentas");
                         try
                         {
-                            cuentasX.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                            cuenta_nueva.OmitirMensajes = (request_header.omitir_mensajes_bridge);
 
-                            cuentasX.Nuevo();
-                            cuentasX["CUENTA"] = cuenta;
-                            cuentasX["DESCCUE"] = cuentas["DESCCUE"];
-                            cuentasX.Guarda(false);
+                            cuenta_nueva.Nuevo();
+                            cuenta_nueva["CUENTA"] = cuenta;
+                            cuenta_nueva["DESCCUE"] = cuentas["DESCCUE"];
+                            cuenta_nueva.Guarda(false);
                         }
                         catch (Exception ex)
                         {
@@ -2703,7 +2703,7 @@ namespace A3Bridge.Services.A3ERP
                         }
                         finally
                         {
-                            cuentasX.Acabar();
+                            cuenta_nueva.Acabar();
                         }
 
                     }
