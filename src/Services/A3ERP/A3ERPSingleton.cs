@@ -181,7 +181,7 @@ namespace A3Bridge.Services.A3ERP
             {
                 //Comprobar la compatibilidad de versiones entre Bridge y A3ERP
                 string[] version_minima_bridge = request_header.version_minima_bridge.Split(new Char[] { '.' });
-                string[] actual_version_bridge = "2.5".Split(new Char[] { '.' });
+                string[] actual_version_bridge = Constants.VERSION_BRIDGE.Split(new Char[] { '.' });
 
                 if (int.Parse(version_minima_bridge[0]) > int.Parse(actual_version_bridge[0]))
                 {
@@ -196,7 +196,7 @@ namespace A3Bridge.Services.A3ERP
                 }
                 if (necesario_actualizar)
                 {
-                    string message = " La versión mínima requerida del conector de A3 con esta versión de ICS es la " + request_header.version_minima_bridge + ", pero el conector tiene la versión 2.5. Es necesario actualizar el conector.. ";
+                    string message = " La versión mínima requerida del conector de A3 con esta versión de ICS es la " + request_header.version_minima_bridge + ", pero el conector tiene la versión " + Constants.VERSION_BRIDGE + ". Es necesario actualizar el conector.. ";
                     ICSSingleton.Instance.Log("A3Bridge:" + message);
                     throw new Exception(message);
                 }

@@ -104,7 +104,7 @@ namespace A3Bridge.Services.A3ERP
 
             Get["/version"] = x =>
             {
-                return "2.5";
+                return Constants.VERSION_BRIDGE;
             };
 
             #endregion
