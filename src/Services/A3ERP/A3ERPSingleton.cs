@@ -2479,7 +2479,7 @@ namespace A3Bridge.Services.A3ERP
             {
                 if (enlace != null)
                 {
-                    if ((int)enlace.Estado >= 1)
+                    if (enlace.Estado >= a3ERPActiveXNET.EstadoEnlace.estACTIVO)
                     {
 
                         try
@@ -2573,7 +2573,7 @@ namespace A3Bridge.Services.A3ERP
             catch (Exception internalEx)
             {
                 ICSSingleton.Instance.Log("ERROR AL INICIAR CONEXIÓN CON LA EMPRESA " + empresa + ": " + internalEx.Message);
-                if ((int)enlace.Estado >= 1)
+                if (enlace.Estado >= a3ERPActiveXNET.EstadoEnlace.estACTIVO)
                 {
                     try
                     {
@@ -2604,7 +2604,7 @@ namespace A3Bridge.Services.A3ERP
             {
                 try
                 {
-                    if ((int)enlace.Estado >= 1)
+                    if (enlace.Estado >= a3ERPActiveXNET.EstadoEnlace.estACTIVO)
                     {
                         enlace.Acabar();
                     }
