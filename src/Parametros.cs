@@ -189,7 +189,6 @@ namespace A3Bridge
                 }
 
                 UnicodeEncoding unicodeEncoding = new UnicodeEncoding();
-                RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider();
 
                 // Migration: a legacy plaintext PasswordA3ERP is encrypted into
                 // Password_A3ERP_Ciph. The cipher is written before the plaintext is cleared, so
@@ -222,7 +221,6 @@ namespace A3Bridge
             set
             {
                 UnicodeEncoding unicodeEncoding = new UnicodeEncoding();
-                RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider();
                 // The cache is updated first, so the getter returns the new value without
                 // decrypting.
                 password_a3erp = value;

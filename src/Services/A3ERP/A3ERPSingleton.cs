@@ -107,7 +107,7 @@ namespace A3Bridge.Services.A3ERP
                     {
                         omitir_mensajes_bridge = header["omitir_mensajes_bridge"].ToString() == "1";
                     }
-                    ICSSingleton.Instance.Log("Omitir mensajes: " + AccesoDatos.ToBoolean(omitir_mensajes_bridge, false).ToString());
+                    ICSSingleton.Instance.Log("Omitir mensajes: " + omitir_mensajes_bridge.ToString());
                 }
                 catch (InvalidCastException)
                 {
@@ -582,7 +582,6 @@ namespace A3Bridge.Services.A3ERP
                 entidad.Guarda(false);
 
                 int id = entidad.get_AsInteger("ID");
-                string codigo_a3erp = entidad["CODFAM"];
 
                 return new Resultado()
                 {
@@ -648,7 +647,7 @@ namespace A3Bridge.Services.A3ERP
                     entidad.Nuevo();
                     codigo_valor = 0;
 
-                    bool asignaUMSuccessul = AsignaDatosUM(campo_codigo, entidad, data);
+                    AsignaDatosUM(campo_codigo, entidad, data);
                     entidad.Guarda(false);
 
                 }
@@ -656,7 +655,7 @@ namespace A3Bridge.Services.A3ERP
                 {
                     entidad.Buscar(abreviatura);
                     entidad.Edita();
-                    bool asignaUMSuccessul = AsignaDatosUM(campo_codigo, entidad, data);
+                    AsignaDatosUM(campo_codigo, entidad, data);
                     entidad.Guarda(true);
                 }
 
@@ -746,7 +745,6 @@ namespace A3Bridge.Services.A3ERP
                 entidad.Guarda(false);
 
                 int id = entidad.get_AsInteger("ID");
-                string codigo_a3erp = entidad["CODFAM"];
 
                 return new Resultado()
                 {
@@ -2179,7 +2177,6 @@ namespace A3Bridge.Services.A3ERP
                 entidad.Iniciar(maestro);
                 entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
                 List<Dictionary<string, string>> results = new List<Dictionary<string, string>>();
-                List<String> resultsJson = new List<String>();
                 string where = " where 1=1 ";
                 string extraColumns = " ";
                 if (maestro != "")
@@ -2257,7 +2254,6 @@ namespace A3Bridge.Services.A3ERP
                 bool moreResults = false;
 
                 List<Dictionary<string, string>> results = new List<Dictionary<string, string>>();
-                List<String> resultsJson = new List<String>();
                 //Generate query limiting to max records count
                 if (order_by == "")
                 {
