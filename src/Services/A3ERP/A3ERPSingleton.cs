@@ -268,12 +268,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaEntidadConCodigoCompartido(ICSRequest request, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 String codigo_valor = getValue<String>(data, campo_codigo, "", true);
@@ -338,12 +338,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado DeleteConCodigoCompartido(String codigo_a3erp, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 if (entidad.Buscar(codigo_a3erp))
                 {
                     entidad.Borrar();
@@ -389,12 +389,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaEntidadMaestro(ICSRequest request, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 String codigo_valor = getValue<String>(data, campo_codigo, "", true);
@@ -472,12 +472,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaFormaPagoDocumentoPago(ICSRequest request, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 String codigo_valor = getValue<String>(data, campo_codigo, "", true);
@@ -545,12 +545,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaEntidadFamilia(ICSRequest request, String maestro)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 string codigo_valor = getValue<String>(data, "CODFAM", "", true).ToString();
@@ -624,12 +624,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaEntidadUnidadMedida(ICSRequest request, String maestro, String campo_codigo, string campo_descripcion = "", string descripcion_entidad = "")
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 int codigo_valor = AccesoDatos.ToInt(getValue<String>(data, "ID", "", true), 0);
@@ -708,12 +708,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaEntidadTipoCliente(ICSRequest request, String maestro)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 var codigo_valor = getValue<String>(data, "CODFAM", "", true).ToString();
@@ -786,12 +786,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado setElementoObsoleto(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 if (entidad.Buscar(codigo_a3erp))
                 {
@@ -845,12 +845,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado reactivarElementoObsoleto(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 if (entidad.Buscar(codigo_a3erp))
                 {
@@ -892,12 +892,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado setElementoBloqueado(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 if (entidad.Buscar(codigo_a3erp))
                 {
@@ -938,12 +938,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado reactivarElementoBloqueado(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 if (entidad.Buscar(codigo_a3erp))
                 {
@@ -984,12 +984,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado setCheckedElementoTpvtactil(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 if (entidad.Buscar(codigo_a3erp))
                 {
@@ -1030,12 +1030,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado setUncheckedElementoTpvtactil(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 if (entidad.Buscar(codigo_a3erp))
                 {
@@ -1076,12 +1076,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaEntidadPais(ICSRequest request, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 String codigo_valor = getValue<String>(data, campo_codigo, "", true);
@@ -1157,12 +1157,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado getEntidadPaisPorISO(ICSRequest request, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 String codigo_valor = getValue<String>(data, campo_codigo, "", true);
@@ -1218,12 +1218,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado creaOActualizaEntidadProvincia(ICSRequest request, String maestro, String campo_codigo)
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 Hashtable data = request.getData();
 
                 String codigo_valor = getValue<String>(data, campo_codigo, "", true);
@@ -1300,12 +1300,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado EliminarAlmacen(String codigo_a3erp, String maestro, String campo_codigo)
         {
-            var entidad = (new a3ERPActiveXNET.Maestro());
+            var entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 throw new Exception("El almacén debe ser eliminado en A3");
             }
@@ -1330,12 +1330,12 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado EliminarTarifa(String codigo_a3erp, String maestro, String campo_codigo)
         {
-            var entidad = (new a3ERPActiveXNET.Maestro());
+            var entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                 throw new Exception("La tarifa debe ser eliminado en A3");
             }
@@ -1360,7 +1360,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado EliminarPrecioEspecialCli(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            var entidad = (new a3ERPActiveXNET.Maestro());
+            var entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
@@ -1389,7 +1389,7 @@ namespace A3Bridge.Services.A3ERP
 
         public Resultado EliminarDescuentoCli(string codigo_a3erp, String maestro, String campo_codigo)
         {
-            var entidad = (new a3ERPActiveXNET.Maestro());
+            var entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
@@ -2170,12 +2170,12 @@ namespace A3Bridge.Services.A3ERP
 
         public ElementosResultado obtenerFechaModificacion(String maestro = "")
         {
-            a3ERPActiveXNET.Maestro entidad = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro entidad = new a3ERPActiveXNET.Maestro();
 
             try
             {
                 entidad.Iniciar(maestro);
-                entidad.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                entidad.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 List<Dictionary<string, string>> results = new List<Dictionary<string, string>>();
                 string where = " where 1=1 ";
                 string extraColumns = " ";
@@ -2447,8 +2447,8 @@ namespace A3Bridge.Services.A3ERP
                     ICSSingleton.Instance.Log("Creando enlace con A3ERP");
 
                     enlace = new a3ERPActiveXNET.Enlace();
-                    enlace.RaiseOnException = (true);
-                    enlace.VerBarraDeProgreso = (false);
+                    enlace.RaiseOnException = true;
+                    enlace.VerBarraDeProgreso = false;
 
                     this.inicializaConexionConEmpresa(empresa);
 
@@ -2653,11 +2653,11 @@ namespace A3Bridge.Services.A3ERP
         private void creaCuentaSiNoExiste(String cuenta)
         {
             // Creamos la cuenta en A3ERP si no existe, tomando la descripción de la cuenta de nivel superior
-            a3ERPActiveXNET.Maestro cuentas = (new a3ERPActiveXNET.Maestro());
+            a3ERPActiveXNET.Maestro cuentas = new a3ERPActiveXNET.Maestro();
             cuentas.Iniciar("Cuentas");
             try
             {
-                cuentas.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                cuentas.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 string cuenta_a_buscar = cuenta;
                 bool cuenta_encontrada = false;
                 
@@ -2682,11 +2682,11 @@ namespace A3Bridge.Services.A3ERP
                     if (cuenta != cuenta_a_buscar)
                     {
                         //Crea la cuenta en el maestro
-                        a3ERPActiveXNET.Maestro cuenta_nueva = (new a3ERPActiveXNET.Maestro());
+                        a3ERPActiveXNET.Maestro cuenta_nueva = new a3ERPActiveXNET.Maestro();
                         cuenta_nueva.Iniciar("Cuentas");
                         try
                         {
-                            cuenta_nueva.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                            cuenta_nueva.OmitirMensajes = request_header.omitir_mensajes_bridge;
 
                             cuenta_nueva.Nuevo();
                             cuenta_nueva["CUENTA"] = cuenta;
@@ -2777,7 +2777,7 @@ namespace A3Bridge.Services.A3ERP
             bool in_edit = false;
             decimal id_factura = 0;
             bool esDeCompra = false;
-            a3ERPActiveXNET.Factura factura = (new a3ERPActiveXNET.Factura());
+            a3ERPActiveXNET.Factura factura = new a3ERPActiveXNET.Factura();
             try
             {
                 Hashtable data = request.getData();
@@ -2794,7 +2794,7 @@ namespace A3Bridge.Services.A3ERP
 
                 factura.Iniciar();
                 in_edit = true;
-                factura.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                factura.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 factura.Nuevo(getValue<String>(data, "FECHA", "", true), getValue<String>(data, esDeCompra ? "CODPRO" : "CODCLI", "", true), esDeCompra);
                 string[] no_cabecera = { "EsDeCompra", "lineas", "cobros", "tolerancia_descuadre", "id_articulo_descuadre_venta", "iva_descuadre" };
                 foreach (string key in data.Keys)
@@ -2860,7 +2860,7 @@ namespace A3Bridge.Services.A3ERP
         public Resultado creaAlbaran(ICSRequest request)
         {
             bool in_edit = false;
-            a3ERPActiveXNET.Albaran albaran = (new a3ERPActiveXNET.Albaran());
+            a3ERPActiveXNET.Albaran albaran = new a3ERPActiveXNET.Albaran();
             try
             {
                 Hashtable data = request.getData();
@@ -2873,7 +2873,7 @@ namespace A3Bridge.Services.A3ERP
 
                 albaran.Iniciar();
                 in_edit = true;
-                albaran.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                albaran.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 albaran.Nuevo(getValue<String>(data, "FECHA", "", true), getValue<String>(data, esDeCompra ? "CODPRO" : "CODCLI", "", true), esDeCompra);
                 foreach (string key in data.Keys)
                 {
@@ -2929,7 +2929,7 @@ namespace A3Bridge.Services.A3ERP
         public Resultado creaAsiento(ICSRequest request)
         {
             bool in_edit = false;
-            a3ERPActiveXNET.Asiento asiento = (new a3ERPActiveXNET.Asiento());
+            a3ERPActiveXNET.Asiento asiento = new a3ERPActiveXNET.Asiento();
             try
             {
                 Hashtable data = request.getData();
@@ -2941,7 +2941,7 @@ namespace A3Bridge.Services.A3ERP
 
                 asiento.Iniciar();
                 in_edit = true;
-                asiento.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                asiento.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 asiento.Nuevo(getValue<String>(data, "FECHA", "", true));
                 foreach (Hashtable apunte in apuntes)
                 {
@@ -2990,7 +2990,7 @@ namespace A3Bridge.Services.A3ERP
         public Resultado eliminaFactura(string id, ICSRequest request)
         {
             bool in_edit = false;
-            a3ERPActiveXNET.Factura factura = (new a3ERPActiveXNET.Factura());
+            a3ERPActiveXNET.Factura factura = new a3ERPActiveXNET.Factura();
             try
             {
                 Hashtable data = request.getData();
@@ -3002,7 +3002,7 @@ namespace A3Bridge.Services.A3ERP
                 ICSSingleton.Instance.Log("eliminaFactura(" + id + ")");
                 factura.Iniciar();
                 in_edit = true;
-                factura.OmitirMensajes = (request_header.omitir_mensajes_bridge);
+                factura.OmitirMensajes = request_header.omitir_mensajes_bridge;
                 ICSSingleton.Instance.Log("factura.Borra(" + id + ", " + data["EsDeCompra"].ToString() + ")");
                 decimal id_factura = AccesoDatos.ToDecimal(id, 0.0M);
                 bool esDeCompra = AccesoDatos.ToBoolean(data["EsDeCompra"], false);
@@ -3045,7 +3045,7 @@ namespace A3Bridge.Services.A3ERP
         public Resultado eliminaAlbaran(string id, ICSRequest request)
         {
             bool in_edit = false;
-            a3ERPActiveXNET.Albaran albaran = (new a3ERPActiveXNET.Albaran());
+            a3ERPActiveXNET.Albaran albaran = new a3ERPActiveXNET.Albaran();
             try
             {
                 Hashtable data = request.getData();
